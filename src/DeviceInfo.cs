@@ -643,11 +643,10 @@ namespace GarraRex
 								 value = DefineDosDevice(DDD_REMOVE_DEFINITION, comNoOld, null);	// 現在割り当てられているデバイスを解放する 
 
 								// portNamesSelectedCurrently must be set before this runs.
-								// LastIndexOf is a substring test, so "COM1" also matches inside
-								// "COM10".
+								// Whole entries are compared, so "COM1" does not match "COM10".
 								string comPorts = DeviceInfo.portNamesSelectedCurrently;
 
-								if (comPorts.LastIndexOf(comNoOld) == -1)
+								if (Array.IndexOf(comPorts.Split(','), comNoOld) == -1)
 								{// 現在割り当てられている以外の場合
 									value = DefineDosDevice(DDD_REMOVE_DEFINITION, comNoOld, null);	// 現在割り当てられているデバイスを解放する 
 								}
@@ -690,10 +689,10 @@ namespace GarraRex
 						
 						string comPorts = DeviceInfo.portNamesSelectedCurrently;
 
-						// The old number's bit is cleared only when it is not part of
+						// The old number's bit is cleared only when it is not an entry of
 						// portNamesSelectedCurrently. A number still shown as selected keeps its
 						// reservation.
-						if (comPorts.LastIndexOf(comNoOld) == -1)
+						if (Array.IndexOf(comPorts.Split(','), comNoOld) == -1)
 						{// 割り当てられていない場合
 
 							// 旧ポートを開放する(割り当てられていない場合のみ)
