@@ -317,7 +317,9 @@ namespace GarraRex
             subKeyStr = @"System\CurrentControlSet\Control\COM Name Arbiter";
             // The key and its ComDB value must exist, and the value must be binary for the byte[]
             // cast to succeed.
-            byte[] comDB = (byte[])Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKeyStr).GetValue("ComDB");
+            Microsoft.Win32.RegistryKey comNameArbiter = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKeyStr);
+            byte[] comDB = (byte[])comNameArbiter.GetValue("ComDB");
+            comNameArbiter.Close();
 
             // Cleared so the list holds only this enumeration's results; ChangeComsNo matches
             // selections against it.
@@ -800,8 +802,9 @@ namespace GarraRex
                 comNumbers[1] = this.cboCh2.Text;
             }
 
-            //数値のみを取り出しソートする
-            string[] output = comNumbers.OrderBy((string s)=>int.Parse(Regex.Match(s, @"\d+").Value)).ToArray<string>();
+            //数値のみを取り出しソートする。番号のないチャンネルはその場に残す
+            Queue<string> sorted = new Queue<string>(comNumbers.Where((string s) => s != "").OrderBy((string s)=>int.Parse(Regex.Match(s, @"\d+").Value)));
+            string[] output = comNumbers.Select((string s) => s == "" ? s : sorted.Dequeue()).ToArray<string>();
 
             // Values move between boxes through Text, so a box may show a number from another
             // box's list. ChangeComsNo reads Text, not the selected item.
@@ -870,7 +873,8 @@ namespace GarraRex
                 comNumbers[1] = this.cboCh2.Text;
             }
 
-            string[] output = comNumbers.OrderByDescending((string s) => int.Parse(Regex.Match(s, @"\d+").Value)).ToArray<string>();
+            Queue<string> sorted = new Queue<string>(comNumbers.Where((string s) => s != "").OrderByDescending((string s) => int.Parse(Regex.Match(s, @"\d+").Value)));
+            string[] output = comNumbers.Select((string s) => s == "" ? s : sorted.Dequeue()).ToArray<string>();
             switch (channelValue)
             {
                 case 4:

@@ -266,7 +266,7 @@ namespace GarraRex
 			// cbSize must match the native SP_DEVINFO_DATA size for the process bitness, or
 			// SetupDiEnumDeviceInfo fails. That size is 32 with 8-byte pointers and 28 with 4-byte
 			// pointers.
-			if (Environment.Is64BitOperatingSystem == true)
+			if (Environment.Is64BitProcess == true)
 			{
 				deviceInfoData.cbSize = 32;
 			}
@@ -422,7 +422,6 @@ namespace GarraRex
 				deviceInfoData.reserved = IntPtr.Zero;
 				if (!SetupDiEnumDeviceInfo(deviceInfoSet, deviceIndex, deviceInfoData))
 				{
-					SetupDiDestroyDeviceInfoList(deviceInfoSet);
 					break;
 				}
 				// The class is matched by its localized description, read from a resource string,
@@ -640,8 +639,6 @@ namespace GarraRex
 						{
 							if ((string)registryKeyHardware.GetValue(name) == comNoOld)
 							{
-								 value = DefineDosDevice(DDD_REMOVE_DEFINITION, comNoOld, null);	// 現在割り当てられているデバイスを解放する 
-
 								// portNamesSelectedCurrently must be set before this runs.
 								// Whole entries are compared, so "COM1" does not match "COM10".
 								string comPorts = DeviceInfo.portNamesSelectedCurrently;
@@ -769,7 +766,7 @@ namespace GarraRex
 					return;
 				}
 
-				if (Environment.Is64BitOperatingSystem == true)
+				if (Environment.Is64BitProcess == true)
 				{
 					deviceInfoData.cbSize = 32;
 				}
@@ -809,7 +806,7 @@ namespace GarraRex
 						deviceInfoData, 
 						SPDRP_FRIENDLYNAME, 
 						tempValue,
-						1000);
+						(uint)(Encoding.Default.GetByteCount(tempValue.ToString()) + 1));	// ANSI のバイト数（終端を含む）
 				}
 
 				SetupDiDestroyDeviceInfoList(deviceInfoSet);
@@ -879,7 +876,7 @@ namespace GarraRex
 				return -3; // 空のデータは返却する
 			}
 
-			if (Environment.Is64BitOperatingSystem == true)
+			if (Environment.Is64BitProcess == true)
 			{
 				deviceInfoData.cbSize = 32;
 			}
@@ -1119,7 +1116,6 @@ namespace GarraRex
 				deviceInfoData.reserved = IntPtr.Zero;
 				if (!SetupDiEnumDeviceInfo(deviceInfoSet, deviceIndex, deviceInfoData))
 				{
-					SetupDiDestroyDeviceInfoList(deviceInfoSet);
 					break;
 				}
 				// Only the first matching device that has no install state is removed, and the

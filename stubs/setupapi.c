@@ -304,8 +304,10 @@ int DefineDosDevice(int32_t flags, const char *name, const char *target)
 		i++;
 	if (flags & DDD_REMOVE_DEFINITION)
 	{
-		if (i < nlines)
-			remove_line(i);
+		/* 定義のない名前の解放は失敗する */
+		if (i == nlines)
+			return 0;
+		remove_line(i);
 		return 1;
 	}
 	if (i == nlines)

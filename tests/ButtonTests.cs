@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace GarraRex.Tests
@@ -103,6 +104,20 @@ namespace GarraRex.Tests
                 Assert.Equal(new[] { "COM12", "COM9", "COM8", "COM7" }, Numbers(form, 4));
                 Machine.Click(form, "btnAscending");
                 Assert.Equal(new[] { "COM7", "COM8", "COM9", "COM12" }, Numbers(form, 4));
+            }
+
+            // 番号のないチャンネルはその場に残る
+            Machine.Standard();
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Machine.Enum + UsbPort(3) + @"\Device Parameters", true))
+            {
+                key.DeleteValue("PortName");
+            }
+            using (ComPortSetting form = Machine.Open(DeviceInfo.USB))
+            {
+                Machine.Click(form, "btnDesending");
+                Assert.Equal(new[] { "COM12", "COM8", "", "COM7" }, Numbers(form, 4));
+                Machine.Click(form, "btnAscending");
+                Assert.Equal(new[] { "COM7", "COM8", "", "COM12" }, Numbers(form, 4));
             }
         }
 
