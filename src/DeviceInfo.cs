@@ -201,7 +201,7 @@ namespace GarraRex
 		private const int MAX_DEV_LEN = 1000;
 		private const int DIGCF_PRESENT = 0x00000002;
 		private const int DIGCF_ALLCLASSES = 0x00000004;
-		private const string GUID_DEVINTERFACE_COMPORT = "4D36E978-E325-11CE-BFC1-08002BE10318";		// 「RRAFFIC」ドライバから取得
+		private const string GUID_DEVCLASS_PORTS = "4D36E978-E325-11CE-BFC1-08002BE10318";		// 「RRAFFIC」ドライバから取得
 
 		private const int SPDRP_FRIENDLYNAME = 12;
 		private const int SPDRP_DEVICEDESC = 0;
@@ -225,7 +225,7 @@ namespace GarraRex
 			uint deviceInterface = 0;
 			IntPtr deviceInfoSet;
 
-			Guid classGuid = new Guid(GUID_DEVINTERFACE_COMPORT);
+			Guid classGuid = new Guid(GUID_DEVCLASS_PORTS);
 
 			SP_DEVINFO_DATA deviceInfoData = new SP_DEVINFO_DATA();
 
@@ -401,7 +401,7 @@ namespace GarraRex
 		public static int GetHardwareInformation(HardwareInfo deviceInfo, string[] comNumNow, string[] instanceIdArray)
 		{
 			// COM ポートクラスのGuid
-			Guid classGuid = new Guid(GUID_DEVINTERFACE_COMPORT);
+			Guid classGuid = new Guid(GUID_DEVCLASS_PORTS);
 
 			// Present and allclasses
 			IntPtr deviceInfoSet = SetupDiGetClassDevs(
@@ -754,7 +754,7 @@ namespace GarraRex
 			// changed.
 			while (true)
 			{
-				Guid classGuid = new Guid(GUID_DEVINTERFACE_COMPORT);
+				Guid classGuid = new Guid(GUID_DEVCLASS_PORTS);
 				IntPtr deviceInfoSet;
 				SP_DEVINFO_DATA deviceInfoData = new SP_DEVINFO_DATA();
 
@@ -839,7 +839,7 @@ namespace GarraRex
 			uint deivceInterface = 0;
 			IntPtr deviceInfoSet;
 
-			Guid ClassGUID = new Guid(GUID_DEVINTERFACE_COMPORT);
+			Guid ClassGUID = new Guid(GUID_DEVCLASS_PORTS);
 
 			SP_DEVINFO_DATA deviceInfoData = new SP_DEVINFO_DATA();
 
@@ -1008,7 +1008,7 @@ namespace GarraRex
 			deviceName = "";	// 返却値その１を初期化
 			deviceID = "";		// 返却値その２を初期化
 
-			Guid classGuid = new Guid(GUID_DEVINTERFACE_COMPORT);
+			Guid classGuid = new Guid(GUID_DEVCLASS_PORTS);
 			SP_DEVINFO_DATA deviceInfoData = new SP_DEVINFO_DATA();
 			StringBuilder deviceData = new StringBuilder("");
 			StringBuilder installState = new StringBuilder("");
@@ -1093,7 +1093,7 @@ namespace GarraRex
 		///</remarks>
 		public static void RemoveGhostComPort(string instanceId)
 		{
-			Guid classGuid = new Guid(GUID_DEVINTERFACE_COMPORT);
+			Guid classGuid = new Guid(GUID_DEVCLASS_PORTS);
 			SP_DEVINFO_DATA deviceInfoData = new SP_DEVINFO_DATA();
 
 			StringBuilder installState = new StringBuilder("");
