@@ -18,9 +18,9 @@ namespace GarraRex
         /// </remarks>
         [DllImport("setupapi.dll")]
         private static extern bool SetupDiClassGuidsFromName(
-            string ClassN,
+            string ClassName,
             ref Guid ClassGuid,
-            uint ClassNameSize,
+            uint ClassGuidListSize,
             ref uint RequiredSize);
 
         /// <remarks>
@@ -222,7 +222,7 @@ namespace GarraRex
 		///</remarks>
 		public static int EnumerateDevices(uint deviceIndex, string className, StringBuilder deviceName, StringBuilder deviceID)
 		{
-			uint deviceInterface = 0;
+			uint guidListSize = 0;
 			IntPtr deviceInfoSet;
 
 			Guid classGuid = new Guid(GUID_DEVCLASS_PORTS);
@@ -230,9 +230,9 @@ namespace GarraRex
 			SP_DEVINFO_DATA deviceInfoData = new SP_DEVINFO_DATA();
 
 			// クラスのデバイス数を数える
-			bool flag = SetupDiClassGuidsFromName(className, ref classGuid, deviceInterface, ref deviceInterface);
+			bool flag = SetupDiClassGuidsFromName(className, ref classGuid, guidListSize, ref guidListSize);
 
-			if (deviceInterface == 0)
+			if (guidListSize == 0)
 			{
 				// This assignment replaces only the local reference, so the caller's builder keeps
 				// its contents.
@@ -245,9 +245,9 @@ namespace GarraRex
 			if (!flag)
 			{
 				// クラスのデバイス数を数え直す
-				flag = SetupDiClassGuidsFromName(className, ref classGuid, deviceInterface, ref deviceInterface);
+				flag = SetupDiClassGuidsFromName(className, ref classGuid, guidListSize, ref guidListSize);
 
-				if (!flag || deviceInterface == 0)
+				if (!flag || guidListSize == 0)
 				{
 					deviceName = new StringBuilder("");
 					return -2;
@@ -836,7 +836,7 @@ namespace GarraRex
 		/// </remarks>
 		public static int RemoveGhostDevices(uint deviceIndex, string className)
 		{
-			uint deivceInterface = 0;
+			uint guidListSize = 0;
 			IntPtr deviceInfoSet;
 
 			Guid ClassGUID = new Guid(GUID_DEVCLASS_PORTS);
@@ -847,9 +847,9 @@ namespace GarraRex
 			StringBuilder installState = new StringBuilder("");
 
 			// クラスのデバイス数を数える
-			bool flag = SetupDiClassGuidsFromName(className, ref ClassGUID, deivceInterface, ref deivceInterface);
+			bool flag = SetupDiClassGuidsFromName(className, ref ClassGUID, guidListSize, ref guidListSize);
 
-			if (deivceInterface == 0)
+			if (guidListSize == 0)
 			{
 				return -2;
 			} // 空のデータは返却する
@@ -857,9 +857,9 @@ namespace GarraRex
 			if (!flag)
 			{
 				// クラスのデバイス数を数え直し（モデムの場合タイミングの問題で数えられない場合があるため）
-				flag =  SetupDiClassGuidsFromName(className, ref ClassGUID, deivceInterface, ref deivceInterface);
+				flag =  SetupDiClassGuidsFromName(className, ref ClassGUID, guidListSize, ref guidListSize);
 
-				if(!flag || deivceInterface == 0)
+				if(!flag || guidListSize == 0)
 				{
 					return -2;
 				} // 空のデータは返却する
