@@ -676,11 +676,11 @@ namespace GarraRex
 						// ComDB is a bitmap with one bit per COM number, eight per byte. For
 						// "COM10": (10-1)/8 = 1 gives the byte, (10-1)%8 = 1 gives the bit. The
 						// name must start with "COM" followed by digits, or int.Parse throws.
-						int regI = (int.Parse(comNoOld.Remove(0, 3)) - 1) / 8;
-						int regJ = (int.Parse(comNoOld.Remove(0, 3)) - 1) % 8;
+						int oldByte = (int.Parse(comNoOld.Remove(0, 3)) - 1) / 8;
+						int oldBit = (int.Parse(comNoOld.Remove(0, 3)) - 1) % 8;
 
-						int regIZero = (int.Parse(setString.Remove(0, 3)) - 1) / 8;
-						int regJZero = (int.Parse(setString.Remove(0, 3)) - 1) % 8;
+						int newByte = (int.Parse(setString.Remove(0, 3)) - 1) / 8;
+						int newBit = (int.Parse(setString.Remove(0, 3)) - 1) % 8;
 
 						// 現在割り当てられていない場合には、旧ポートの設定の開放を行う
 						
@@ -693,21 +693,21 @@ namespace GarraRex
 						{// 割り当てられていない場合
 
 							// 旧ポートを開放する(割り当てられていない場合のみ)
-							string text = Convert.ToString(regDataB[regI], 2).PadLeft(8, '0');
-							// The binary string holds the most significant bit first, so bit regJ
-							// sits at string index 7 - regJ. For regJ = 1 that is index 6, so
+							string text = Convert.ToString(regDataB[oldByte], 2).PadLeft(8, '0');
+							// The binary string holds the most significant bit first, so bit oldBit
+							// sits at string index 7 - oldBit. For oldBit = 1 that is index 6, so
 							// "00000010" becomes "00000000".
-							text = text.Remove(7 - regJ, 1);
-							text = text.Insert(7 - regJ, "0");
-							regDataB[regI] = Convert.ToByte(text.Substring(0, 8), 2);
+							text = text.Remove(7 - oldBit, 1);
+							text = text.Insert(7 - oldBit, "0");
+							regDataB[oldByte] = Convert.ToByte(text.Substring(0, 8), 2);
 						}
 
 						// 「ON」に設定中
-						string text2 = Convert.ToString(regDataB[regIZero], 2).PadLeft(8, '0');
+						string text2 = Convert.ToString(regDataB[newByte], 2).PadLeft(8, '0');
 						// The new number's bit is always set, whether or not it was already set.
-						text2 = text2.Remove(7 - regJZero, 1);
-						text2 = text2.Insert(7 - regJZero, "1");
-						regDataB[regIZero] = Convert.ToByte(text2.Substring(0, 8), 2);
+						text2 = text2.Remove(7 - newBit, 1);
+						text2 = text2.Insert(7 - newBit, "1");
+						regDataB[newByte] = Convert.ToByte(text2.Substring(0, 8), 2);
 
 						// The value is written back as REG_BINARY so the ComDB value keeps its
 						// type.
