@@ -48,7 +48,7 @@ namespace GarraRex
             string deviceInfoName = deviceInfo.name.ToString();
             string hardwareId = deviceInfo.id.ToString();
 
-            if (deviceInfo.type == 0)
+            if (deviceInfo.type == DeviceInfo.BOARD)
             {
                 // Keeps only the last two characters of the hardware id, parses them as hex and
                 // prints them as uppercase hex without a leading zero. For example, an id ending
@@ -57,7 +57,7 @@ namespace GarraRex
                 int value = int.Parse(result, System.Globalization.NumberStyles.HexNumber);
                 this.Text = deviceInfoName + "   ID:" + string.Format("{0:X}", value);
             }
-            else if (deviceInfo.type == 1)
+            else if (deviceInfo.type == DeviceInfo.USB)
             {
                 // Drops the first 22 characters of the id, so the id must be at least 22
                 // characters long or Remove throws.

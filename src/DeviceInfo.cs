@@ -796,7 +796,7 @@ namespace GarraRex
 						SPDRP_FRIENDLYNAME,
 						0,
 						deviceInstance,
-						1000,
+						MAX_DEV_LEN,
 						IntPtr.Zero);
 					// Each "COMn" in the friendly name is replaced, so "USB Serial Port (COM3)"
 					// becomes "USB Serial Port (COM7)" for comNoNew "COM7".
