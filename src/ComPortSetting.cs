@@ -53,7 +53,7 @@ namespace GarraRex
                 // Keeps only the last two characters of the hardware id, parses them as hex and
                 // prints them as uppercase hex without a leading zero. For example, an id ending
                 // "0a" gives 10, shown as "A". A non-hex tail throws FormatException.
-                string result = hardwareId.Remove(0, hardwareId.Length - 2).ToString();
+                string result = hardwareId.Remove(0, hardwareId.Length - 2);
                 int value = int.Parse(result, System.Globalization.NumberStyles.HexNumber);
                 this.Text = deviceInfoName + "   ID:" + string.Format("{0:X}", value);
             }
@@ -61,13 +61,13 @@ namespace GarraRex
             {
                 // Drops the first 22 characters of the id, so the id must be at least 22
                 // characters long or Remove throws.
-                this.Text = deviceInfo.name.ToString() + "   ID:" + hardwareId.Remove(0, 22);
+                this.Text = deviceInfoName + "   ID:" + hardwareId.Remove(0, 22);
             }
 
             // comNumNow starts as eight empty strings. Any channel this call leaves as "" counts
             // as unassigned everywhere after: it gets no candidates and is never written.
             DeviceInfo.GetHardwareInformation(deviceInfo, this.comNumNow, this.instanceIdArray);
-            this.ScreenAdjustment(deviceInfo.name.ToString());
+            this.ScreenAdjustment(deviceInfoName);
             this.UnusedComNum();
 
         }
@@ -99,8 +99,7 @@ namespace GarraRex
             {
                 // The 8-channel layout keeps the designer positions of the sort buttons and
                 // channel rows; only the form size and the OK/back buttons move.
-                System.Drawing.Size size = new System.Drawing.Size(340, 200);
-                this.Size = size;
+                this.Size = new System.Drawing.Size(340, 200);
                 this.btnOk.Location = new System.Drawing.Point(12, 125);
                 this.btnBack.Location = new System.Drawing.Point(253, 125);
                 this.lblCh2.Visible = true;
@@ -164,8 +163,7 @@ namespace GarraRex
             }
             else if (channelValue == 4)
             {
-                System.Drawing.Size size = new System.Drawing.Size(340, 200);
-                this.Size = size;
+                this.Size = new System.Drawing.Size(340, 200);
                 this.btnOk.Location = new System.Drawing.Point(12, 125);
                 this.btnBack.Location = new System.Drawing.Point(253, 125);
                 this.btnAscending.Location = new System.Drawing.Point(87, 125);
@@ -221,8 +219,7 @@ namespace GarraRex
             }
             else if (channelValue == 2)
             {
-                System.Drawing.Size size = new System.Drawing.Size(340, 150);
-                this.Size = size;
+                this.Size = new System.Drawing.Size(340, 150);
                 this.btnOk.Location = new System.Drawing.Point(12, 72);
                 this.btnBack.Location = new System.Drawing.Point(253, 72);
                 this.btnAscending.Location = new System.Drawing.Point(87, 72);
@@ -262,8 +259,7 @@ namespace GarraRex
             }
             else if (channelValue == 1)
             {
-                System.Drawing.Size size = new System.Drawing.Size(340, 120);
-                this.Size = size;
+                this.Size = new System.Drawing.Size(340, 120);
                 this.btnOk.Location = new System.Drawing.Point(12, 50);
                 this.btnBack.Location = new System.Drawing.Point(253, 50);
                 this.btnAscending.Location = new System.Drawing.Point(87, 50);

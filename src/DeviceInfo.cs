@@ -747,7 +747,6 @@ namespace GarraRex
 		public static void RegisterSetFriendlyName(string instanceId, string comNoNew)
 		{
 			uint deviceIndex = 0;
-			StringBuilder deviceName = new StringBuilder("");
 
 			// The device set is rebuilt for each index, and the loop ends only when the index runs
 			// past the present devices. Every device with a matching instance ID gets its name
@@ -762,7 +761,6 @@ namespace GarraRex
 
 				if (deviceInfoSet == INVALID_HANDLE_VALUE)
 				{
-					deviceName = new StringBuilder("");
 					return;
 				}
 
@@ -781,26 +779,25 @@ namespace GarraRex
 				if (!SetupDiEnumDeviceInfo(deviceInfoSet, deviceIndex, deviceInfoData))
 				{
 					SetupDiDestroyDeviceInfoList(deviceInfoSet);
-					deviceName = new StringBuilder("");
 					return;
 				}
 
 				if (GetDeviceInstanceId(deviceInfoSet, deviceInfoData) == instanceId)
 				{
-					StringBuilder deviceInstance = new StringBuilder("");
-					deviceInstance.Capacity = MAX_DEV_LEN;
+					StringBuilder friendlyName = new StringBuilder("");
+					friendlyName.Capacity = MAX_DEV_LEN;
 
 					SetupDiGetDeviceRegistryProperty(
 						deviceInfoSet,
 						deviceInfoData,
 						SPDRP_FRIENDLYNAME,
 						0,
-						deviceInstance,
+						friendlyName,
 						MAX_DEV_LEN,
 						IntPtr.Zero);
 					// Each "COMn" in the friendly name is replaced, so "USB Serial Port (COM3)"
 					// becomes "USB Serial Port (COM7)" for comNoNew "COM7".
-					StringBuilder tempValue = new StringBuilder(Regex.Replace(deviceInstance.ToString(),@"COM\d+",comNoNew));
+					StringBuilder tempValue = new StringBuilder(Regex.Replace(friendlyName.ToString(),@"COM\d+",comNoNew));
 					SetupDiSetDeviceRegistryProperty(
 						deviceInfoSet, 
 						deviceInfoData, 
