@@ -306,7 +306,7 @@ namespace GarraRex
             string  comName     = "";
             bool    duplicated  = false;
             int     result      = 0;
-            uint    value       = 0;
+            uint    deviceIndex = 0;
             string  subKeyStr   = "";
 
             //幽霊COMポートサーチ
@@ -324,7 +324,7 @@ namespace GarraRex
             {
                 // A fresh instance each pass, so every added entry keeps its own name and id.
                 DeviceInfo.GhostComPort ghostComPort = new DeviceInfo.GhostComPort();
-                result = DeviceInfo.EnumerateGhostComPorts(value++, out ghostComPort.name, out ghostComPort.id);
+                result = DeviceInfo.EnumerateGhostComPorts(deviceIndex++, out ghostComPort.name, out ghostComPort.id);
                 // -2 and -1 end the enumeration. Any other nonzero result skips only that index
                 // and moves on to the next.
                 if (result == (-2/*ERROR_NO_MORE_ITEMS*/) ||

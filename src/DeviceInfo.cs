@@ -718,17 +718,17 @@ namespace GarraRex
 						// The Ports key stores each port's line settings under the name followed
 						// by ":". These settings are moved to the new name. When the old name has
 						// none, "9600,n,8,1" is written.
-						string value2 = (string)registryKeyHardware.GetValue(comNoOld + ":");
+						string portSettings = (string)registryKeyHardware.GetValue(comNoOld + ":");
 
-						if (value2 == null)
+						if (portSettings == null)
 						{
-							value2 = "9600,n,8,1";
+							portSettings = "9600,n,8,1";
 
-							registryKeyHardware.SetValue(setString + ":", value2);
+							registryKeyHardware.SetValue(setString + ":", portSettings);
 						}
 						else
 						{
-							registryKeyHardware.SetValue(setString + ":", value2);
+							registryKeyHardware.SetValue(setString + ":", portSettings);
 							registryKeyHardware.DeleteValue(comNoOld + ":");
 						}
 					}
